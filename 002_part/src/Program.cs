@@ -175,9 +175,9 @@ static class Program
         if (ex is FileNotFoundException) return "The OpenVPN executable or selected profile could not be found. Check the paths in VPN settings.";
         if (ex is UnauthorizedAccessException) return "Windows denied permission to start or configure the VPN. Use a trusted profile and ensure the required VPN driver and privileges are installed.";
         if (ex is TimeoutException) return "Timed out waiting for OpenVPN to confirm the connection. Verify the server, credentials and network access.";
-        // InvalidOperationException messages raised here are already written for the user, so they
-        // pass through unchanged.
-        if (ex is InvalidOperationException && !string.IsNullOrWhiteSpace(ex.Message)) return ex.Message;
+        // InvalidOperationException and ArgumentException messages raised here are already written
+        // for the user, so they pass through unchanged.
+        if (ex is InvalidOperationException or ArgumentException && !string.IsNullOrWhiteSpace(ex.Message)) return ex.Message;
         return fallback;
     }
 
