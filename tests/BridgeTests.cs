@@ -31,12 +31,18 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task End_of_input_exits_with_0()
+    public async Task End_of_input_stops_the_tunnel_and_exits_with_0()
     {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
         using var bridge = new Bridge();
-        await bridge.Expect("ready", "Disconnected");
+        await bridge.Send(Bridge.Connect(Support.Write($"remote 127.0.0.1 {((IPEndPoint)listener.LocalEndpoint).Port}")));
+        await bridge.Expect("state", "Connected");
         bridge.Process.StandardInput.Close();
+        await bridge.Expect("state", "Disconnecting");
+        await bridge.Expect("state", "Disconnected");
         Assert.Equal(0, await bridge.ExitCode());
+        listener.Stop();
     }
 
     [Fact]

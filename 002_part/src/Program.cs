@@ -61,6 +61,8 @@ static class Program
                 await EmitAsync(new { type = "error", message = FriendlyError(ex, "The VPN operation failed.") });
             }
         }
+        // End of input or a failed read leaves the loop without shutdown, so the tunnel stops here.
+        if (!shuttingDown) await DisconnectAsync();
         return 0;
     }
 
