@@ -65,10 +65,10 @@ public sealed class VpnClient : IAsyncDisposable
             connected = NewCompletion();
             stopping = false;
             Location = location;
-            var serviceName = @"Global\WindowsVpnAddon-" + Guid.NewGuid().ToString("N");
+            var exitEventName = @"Global\WindowsVpnAddon-" + Guid.NewGuid().ToString("N");
             // OpenVPN watches this named event through --service, and setting it asks the process
             // to shut down. The GUID keeps concurrent clients from sharing an event.
-            exitEvent = new EventWaitHandle(false, EventResetMode.ManualReset, serviceName);
+            exitEvent = new EventWaitHandle(false, EventResetMode.ManualReset, exitEventName);
             // Relative paths inside the profile resolve against the profile's folder.
             var startInfo = new ProcessStartInfo(executable)
             {
@@ -80,7 +80,7 @@ public sealed class VpnClient : IAsyncDisposable
                 WorkingDirectory = Path.GetDirectoryName(profile)
             };
             foreach (var argument in new[] {
-                "--config", profile, "--service", serviceName, "0",
+                "--config", profile, "--service", exitEventName, "0",
                 "--script-security", "1", "--auth-nocache", "--auth-retry", "none", "--verb", "3" })
                 startInfo.ArgumentList.Add(argument);
             process = new Process { StartInfo = startInfo };
